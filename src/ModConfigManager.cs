@@ -84,15 +84,17 @@ namespace ModConfigManager
         [HarmonyPatch(typeof(UnityEngine.Input))]
         public static class InputBlockingPatch
         {
+            // One target per patch method: stacked [HarmonyPatch] names merge into the last one.
             [HarmonyPrefix]
-            [HarmonyPatch("GetMouseButton"), HarmonyPatch("GetMouseButtonDown"), HarmonyPatch("GetMouseButtonUp")]
+            [HarmonyPatch("GetMouseButton")]
             public static bool Prefix_Mouse(ref bool __result)
             {
                 if (!IsUIShown) return true;
                 var stackTrace = new System.Diagnostics.StackTrace();
                 // Frames 0 and 1 are this prefix and the patch wrapper, so frames 2 to 4 are the
-                // nearest real callers; polls from Unity's UI or event system code pass through so
-                // the settings screen still gets clicks.
+                // nearest real callers (one frame later for Down and Up, which call this prefix);
+                // polls from Unity's UI or event system code pass through so the settings screen
+                // still gets clicks.
                 for (int i = 2; i < 5; i++)
                 {
                     var declaringType = stackTrace.GetFrame(i)?.GetMethod()?.DeclaringType;
@@ -105,9 +107,18 @@ namespace ModConfigManager
                 return false;
             }
 
+            [HarmonyPrefix, HarmonyPatch("GetMouseButtonDown")]
+            public static bool Prefix_MouseDown(ref bool __result) => Prefix_Mouse(ref __result);
+
+            [HarmonyPrefix, HarmonyPatch("GetMouseButtonUp")]
+            public static bool Prefix_MouseUp(ref bool __result) => Prefix_Mouse(ref __result);
+
             [HarmonyPrefix]
-            [HarmonyPatch("GetButton"), HarmonyPatch("GetButtonDown")]
+            [HarmonyPatch("GetButton")]
             public static bool Prefix_Button(ref bool __result) { if (!IsUIShown) return true; __result = false; return false; }
+
+            [HarmonyPrefix, HarmonyPatch("GetButtonDown")]
+            public static bool Prefix_ButtonDown(ref bool __result) => Prefix_Button(ref __result);
         }
 
         public static Dictionary<string, ConfigFile> GetAllModConfigs()

@@ -930,12 +930,14 @@ namespace ModConfigManager
         {
             var cycleBtn = MakeFooterBtn(parent, "< >", BtnBlue, () =>
             {
-                string cur = (pendingChanges.ContainsKey(entry)
+                var value = pendingChanges.ContainsKey(entry)
                     ? pendingChanges[entry]
-                    : entry.BoxedValue)?.ToString() ?? "";
+                    : entry.BoxedValue;
+                // Float options are written with F2, so a float is compared in that form: a stored
+                // 0.5 matches "0.50".
+                string cur = (value is float f ? f.ToString("F2") : value?.ToString()) ?? "";
                 // A current value that is not among the options gives index -1, so the next press
-                // picks the first option. Float options are written with F2, so a stored 0.5
-                // ("0.5") does not match "0.50" and also starts from the first option.
+                // picks the first option.
                 int idx = options.IndexOf(cur);
                 idx = (idx + 1) % options.Count;
                 string sel = options[idx];
