@@ -66,10 +66,10 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string _sourceName;
 
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{_sourceName}] {data}");
     }
 }

@@ -106,12 +106,12 @@ namespace TMPro
         }
 
         private string _text = "";
+        private bool _editing;
 
         public ContentType contentType { get; set; }
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
-        public bool isFocused { get; private set; }
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
         public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
@@ -131,14 +131,14 @@ namespace TMPro
 
         public override void OnSelect(BaseEventData eventData)
         {
-            isFocused = true;
+            _editing = true;
             onSelect.Invoke(text);
         }
 
         /// <summary>
         /// Clicking a field that is still selected starts a new edit.
         /// </summary>
-        public void OnPointerClick(PointerEventData eventData) => isFocused = true;
+        public void OnPointerClick(PointerEventData eventData) => _editing = true;
 
         public override void OnDeselect(BaseEventData eventData)
         {
@@ -148,8 +148,8 @@ namespace TMPro
 
         public void DeactivateInputField()
         {
-            if (!isFocused) return;
-            isFocused = false;
+            if (!_editing) return;
+            _editing = false;
             onEndEdit.Invoke(text);
         }
     }

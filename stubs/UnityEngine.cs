@@ -295,7 +295,6 @@ namespace UnityEngine
         internal List<Transform> children = new List<Transform>();
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -322,7 +321,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parent == null ? 0 : parent.children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
@@ -441,7 +439,6 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float width { get; set; }
         public float height { get; set; }
     }
 
