@@ -81,7 +81,6 @@ namespace UnityEngine
                     }
                 }
             }
-            copy.transform.parentTransform = null;
             copy.transform.SetParent(parent, instantiateInWorldSpace);
             copy.AwakePending();
             return copy;
@@ -105,9 +104,7 @@ namespace UnityEngine
             }
             foreach (Transform child in original.transform)
             {
-                var childCopy = CloneTree(child.gameObject, map);
-                childCopy.transform.parentTransform = go.transform;
-                go.transform.children.Add(childCopy.transform);
+                go.transform.children.Add(CloneTree(child.gameObject, map).transform);
             }
             return go;
         }
