@@ -51,6 +51,7 @@ namespace Example
         private void Awake()
         {
             Config.Bind("Audio", "Volume", 3, "Music volume.");
+            Config.Bind("Audio", "Channels", 2u, "Speaker channels.");
         }
     }
 }

@@ -962,7 +962,10 @@ namespace ModConfigManager
             bool isInt = entry.SettingType == typeof(int)
                 || entry.SettingType == typeof(long)
                 || entry.SettingType == typeof(byte)
-                || entry.SettingType == typeof(short);
+                || entry.SettingType == typeof(short)
+                || entry.SettingType == typeof(uint)
+                || entry.SettingType == typeof(ulong)
+                || entry.SettingType == typeof(ushort);
             var rangeF = entry.Description.AcceptableValues as AcceptableValueRange<float>;
             var rangeI = entry.Description.AcceptableValues as AcceptableValueRange<int>;
 
@@ -1227,6 +1230,9 @@ namespace ModConfigManager
             if (t == typeof(long)) return (long)Mathf.RoundToInt(v);
             if (t == typeof(byte)) return (byte)Mathf.RoundToInt(v);
             if (t == typeof(short)) return (short)Mathf.RoundToInt(v);
+            if (t == typeof(uint)) return (uint)Mathf.RoundToInt(v);
+            if (t == typeof(ulong)) return (ulong)Mathf.RoundToInt(v);
+            if (t == typeof(ushort)) return (ushort)Mathf.RoundToInt(v);
             return v;
         }
     }

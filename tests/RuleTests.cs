@@ -99,9 +99,12 @@ namespace Tests
             Assert.Equal("3", Text("E_maxHP_Value/Val"));
             Assert.Equal("3", GameObject.Find("E_maxHP_Value").GetComponentInChildren<TMP_InputField>().text);
             Assert.Equal("2.50", Text("E_SpeedFactor/Val"));
+            Run("click ModBtn_Side Loaded", "type E_Channels/Ctrl/IF 4.4");
+            Assert.Equal("4", Text("E_Channels/Val"));
             Run("click Btn_Apply + Exit");
             Assert.Contains("maxHP_Value = 3", ConfigText("example.combat"));
             Assert.Contains("SpeedFactor = 2.5", ConfigText("example.combat"));
+            Assert.Contains("Channels = 4", ConfigText("example.side"));
         }
 
         [Fact]
