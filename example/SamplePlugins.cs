@@ -52,6 +52,7 @@ namespace Example
         {
             Config.Bind("Audio", "Volume", 3, "Music volume.");
             Config.Bind("Audio", "Channels", 2u, "Speaker channels.");
+            Config.Bind("Audio", "Pitch", (sbyte)0, "Pitch shift in semitones.");
         }
     }
 }

@@ -63,6 +63,7 @@ namespace ModConfigManager
                 UpdateInjectedCanvasVisibility();
 
                 // 监听联机大厅状态变更
+                LobbyManager.connectingStateUpdated -= OnConnectingStateUpdated;
                 LobbyManager.connectingStateUpdated += OnConnectingStateUpdated;
             }
             catch (Exception e)

@@ -104,6 +104,7 @@ namespace ModConfigManager
                     return;
                 }
                 Hide();
+                return;
             }
             tooltip?.UpdatePosition();
             // The scan runs at most every 0.1 s of unscaled time, so it also works while the game
@@ -244,6 +245,8 @@ namespace ModConfigManager
         {
             tooltip?.Hide();
             if (uiRoot != null) uiRoot.SetActive(false);
+            // Edits not applied are dropped, so a later Apply does not write them.
+            pendingChanges.Clear();
             var menuController = UnityEngine.Object.FindAnyObjectByType<MenuController>();
             if (menuController != null) menuController.enabled = true;
             MenuControllerPatches.UpdateInjectedCanvasVisibility();
@@ -451,7 +454,10 @@ namespace ModConfigManager
                 var changedFiles = new HashSet<ConfigFile>();
                 foreach (var kvp in pendingChanges)
                 {
-                    kvp.Key.BoxedValue = kvp.Value;
+                    // The free text field holds text for any type it edits, so text for a
+                    // non-string entry is converted as the config file would read it.
+                    if (kvp.Value is string text && kvp.Key.SettingType != typeof(string)) kvp.Key.SetSerializedValue(text);
+                    else kvp.Key.BoxedValue = kvp.Value;
                     if (kvp.Key.ConfigFile != null)
                         changedFiles.Add(kvp.Key.ConfigFile);
                 }
@@ -738,6 +744,9 @@ namespace ModConfigManager
             currentConfigFile = config;
             if (rightConfigContent == null) return;
             foreach (Transform child in rightConfigContent.transform) Destroy(child.gameObject);
+            // Destroy takes effect at the end of the frame, so the old rows are detached now and
+            // the scroll check below measures only the new ones.
+            rightConfigContent.transform.DetachChildren();
 
             var titleTMP = MakeTMP("ModTitle", rightConfigContent.transform, modName.ToUpper(), 28f);
             titleTMP.color = InkDark;
@@ -895,7 +904,7 @@ namespace ModConfigManager
             else if (intList != null)
                 BuildCycleBtn(parent, entry, valTmp, intList.AcceptableValues.Select(v => v.ToString()).ToList());
             else if (fltList != null)
-                BuildCycleBtn(parent, entry, valTmp, fltList.AcceptableValues.Select(v => v.ToString("F2")).ToList());
+                BuildCycleBtn(parent, entry, valTmp, fltList.AcceptableValues.Select(v => v.ToString("0.00#####")).ToList());
             else if (entry.SettingType == typeof(bool))
                 BuildBoolBtns(parent, entry, valTmp);
             else if (entry.SettingType.IsEnum)
@@ -933,9 +942,9 @@ namespace ModConfigManager
                 var value = pendingChanges.ContainsKey(entry)
                     ? pendingChanges[entry]
                     : entry.BoxedValue;
-                // Float options are written with F2, so a float is compared in that form: a stored
-                // 0.5 matches "0.50".
-                string cur = (value is float f ? f.ToString("F2") : value?.ToString()) ?? "";
+                // Float options are written with at least two decimals and as many more as they
+                // need, so a float is compared in that form: a stored 0.5 matches "0.50".
+                string cur = (value is float f ? f.ToString("0.00#####") : value?.ToString()) ?? "";
                 // A current value that is not among the options gives index -1, so the next press
                 // picks the first option.
                 int idx = options.IndexOf(cur);

@@ -47,17 +47,7 @@ namespace BepInEx.Configuration
             var existing = _entries.FirstOrDefault(e => e.Definition.Equals(definition));
             if (existing != null) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? new ConfigDescription(""));
-            if (_stored.TryGetValue(definition, out var text))
-            {
-                try
-                {
-                    entry.Value = (T)ConfigEntryBase.FromText(text, typeof(T));
-                }
-                catch (Exception)
-                {
-                    // A stored value that does not convert leaves the default.
-                }
-            }
+            if (_stored.TryGetValue(definition, out var text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
             return entry;
         }
@@ -155,6 +145,21 @@ namespace BepInEx.Configuration
         /// Culture-invariant text of a value, as the file holds it.
         /// </summary>
         internal static string ToText(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Sets the value from its file text; text that does not convert leaves the value as it is.
+        /// </summary>
+        public void SetSerializedValue(string value)
+        {
+            try
+            {
+                BoxedValue = FromText(value, SettingType);
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"[Config] {Definition.Key} kept its value: \"{value}\" is not a {SettingType.Name} ({e.Message})");
+            }
+        }
 
         internal static object FromText(string text, Type type)
         {

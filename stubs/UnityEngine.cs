@@ -301,6 +301,11 @@ namespace UnityEngine
             gameObject.AwakePending();
         }
 
+        public void DetachChildren()
+        {
+            foreach (var child in children.ToList()) child.SetParent(null, true);
+        }
+
         public bool IsChildOf(Transform other)
         {
             for (var t = this; t != null; t = t.parent)

@@ -133,15 +133,17 @@ namespace Tests
             try
             {
                 Run("click ModConfigButton", OpenCombat, "click E_Enabled/Ctrl/Btn_OFF", "type E_maxHP_Value/Ctrl/IF 8",
-                    "click ModBtn_Chat Helper", "type E_PlayerName/Ctrl/StrIF Hero", "click Btn_Apply + Exit");
+                    "click ModBtn_Chat Helper", "type E_PlayerName/Ctrl/StrIF Hero",
+                    "click ModBtn_Side Loaded", "type E_Pitch/Ctrl/StrIF -3", "click Btn_Apply + Exit");
             }
             finally
             {
                 harmony.UnpatchAll("tests.save");
             }
             Assert.False(OverlayShown);
-            Assert.Equal(new[] { "example.chat.cfg", "example.combat.cfg" }, saved.OrderBy(s => s));
+            Assert.Equal(new[] { "example.chat.cfg", "example.combat.cfg", "example.side.cfg" }, saved.OrderBy(s => s));
             Assert.Contains("maxHP_Value = 8", ConfigText("example.combat"));
+            Assert.Contains("Pitch = -3", ConfigText("example.side"));
             Restart();
             Run("click ModConfigButton", OpenCombat);
             Assert.Equal(new[] { "False", "8" }, new[] { "E_Enabled", "E_maxHP_Value" }.Select(r => Text(r + "/Val")));
@@ -177,6 +179,8 @@ namespace Tests
             Assert.Equal("Space", Text("E_DodgeKey/Val"));
             Run("key Escape");
             Assert.False(OverlayShown);
+            Run("click ModConfigButton", OpenCombat, "click E_Enabled/Ctrl/Btn_OFF", "click Btn_Apply + Exit");
+            Assert.Contains("maxHP_Value = 5", ConfigText("example.combat"));
         }
 
         [Fact]
@@ -227,6 +231,15 @@ namespace Tests
             Input.objectUnderPointer = crate;
             camera.Raycast(new PointerEventData(EventSystem.current), hits);
             Assert.Single(hits);
+            // Escape closes the overlay on each frame of the raycaster scan's cycle, counted from
+            // the scan that a reopening after seven closed frames runs.
+            for (var wait = 0; wait < 7; wait++)
+            {
+                Run("click ModConfigButton");
+                for (var i = 0; i < wait; i++) PlayerLoop.Frame();
+                Run("key Escape");
+                for (var i = 0; i < 7; i++) PlayerLoop.Frame();
+            }
             Run("click MenuButton (1)");
             Assert.Contains("settings opened", Log.ToString());
         }
