@@ -230,6 +230,9 @@ namespace ModConfigManager
             }
             uiRoot.SetActive(true);
             RefreshModList();
+            // Edits dropped by Hide may still stand in the pane, so the selected mod is rebuilt
+            // from its stored values.
+            if (currentSelectedMod != null) ShowModConfig(currentSelectedMod, currentConfigFile);
             // The game's MenuController is turned off while the overlay is open so it does not
             // react to the same input, and Hide turns it back on.
             var menuController = UnityEngine.Object.FindAnyObjectByType<MenuController>();

@@ -171,7 +171,9 @@ namespace Tests
             Assert.False(OverlayShown);
             Assert.False(Directory.Exists("BepInEx"));
             Assert.Equal(5, Config("example.combat").Bind("General", "maxHP_Value", 0).Value);
-            Run("click ModConfigButton", "click ModBtn_Chat Helper", "click E_PlayerName/Ctrl/StrIF", "key Escape");
+            Run("click ModConfigButton");
+            Assert.Equal("5", GameObject.Find("E_maxHP_Value").GetComponentInChildren<TMP_InputField>().text);
+            Run("click ModBtn_Chat Helper", "click E_PlayerName/Ctrl/StrIF", "key Escape");
             Assert.True(OverlayShown);
             Assert.Null(EventSystem.current.currentSelectedGameObject);
             Run(OpenCombat, "click E_DodgeKey/Ctrl/Btn_Space", "key Escape");
