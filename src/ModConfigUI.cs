@@ -303,9 +303,9 @@ namespace ModConfigManager
             parchInnerRT.offsetMin = new Vector2(8f, 8f);
             parchInnerRT.offsetMax = new Vector2(-8f, -8f);
             parchInner.GetComponent<Image>().color = ParchmentInner;
-            var ppOutline = parchInner.AddComponent<Outline>();
-            ppOutline.effectColor = new Color(0.35f, 0.24f, 0.12f, 0.4f);
-            ppOutline.effectDistance = new Vector2(1f, -1f);
+            var parchInnerOutline = parchInner.AddComponent<Outline>();
+            parchInnerOutline.effectColor = new Color(0.35f, 0.24f, 0.12f, 0.4f);
+            parchInnerOutline.effectDistance = new Vector2(1f, -1f);
 
             var header = MakeGO("Header", panel.transform, typeof(RectTransform), typeof(Image));
             var headerRT = header.GetComponent<RectTransform>();
@@ -388,11 +388,11 @@ namespace ModConfigManager
             lhRT.sizeDelta = new Vector2(0, 40f);
             listHdr.GetComponent<Image>().color = ParchmentDark;
 
-            var hto = MakeTMP("T", listHdr.transform, "INSTALLED MODS", 16f);
-            StretchFull(hto.GetComponent<RectTransform>());
-            hto.alignment = TextAlignmentOptions.Center;
-            hto.color = ParchmentLight;
-            hto.fontStyle = FontStyles.Bold;
+            var listHdrText = MakeTMP("T", listHdr.transform, "INSTALLED MODS", 16f);
+            StretchFull(listHdrText.GetComponent<RectTransform>());
+            listHdrText.alignment = TextAlignmentOptions.Center;
+            listHdrText.color = ParchmentLight;
+            listHdrText.fontStyle = FontStyles.Bold;
 
             // The 40 top offset leaves room for the 40-tall "INSTALLED MODS" header above the
             // list.
@@ -790,10 +790,10 @@ namespace ModConfigManager
 
         private void AddDivider(Transform parent)
         {
-            var hl = MakeGO("Divider", parent, typeof(RectTransform), typeof(Image), typeof(LayoutElement));
-            hl.GetComponent<Image>().color = new Color(0.35f, 0.24f, 0.12f, 0.35f);
-            var hle = hl.GetComponent<LayoutElement>();
-            hle.preferredHeight = 1f;
+            var divider = MakeGO("Divider", parent, typeof(RectTransform), typeof(Image), typeof(LayoutElement));
+            divider.GetComponent<Image>().color = new Color(0.35f, 0.24f, 0.12f, 0.35f);
+            var dividerLE = divider.GetComponent<LayoutElement>();
+            dividerLE.preferredHeight = 1f;
         }
 
         /// <summary>
