@@ -61,7 +61,7 @@ namespace ModConfigManager
             foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
             {
                 // 排除鼠标及手柄按键 (KeyCode.Mouse0 起的值从 323 开始)
-                if ((int)k >= 323) continue;
+                if (k >= KeyCode.Mouse0) continue;
 
                 if (Input.GetKeyDown(k))
                 {

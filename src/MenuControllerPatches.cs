@@ -235,10 +235,10 @@ namespace ModConfigManager
             rt.anchorMin = new Vector2(0.5f, 0f); rt.anchorMax = new Vector2(0.5f, 0f); rt.pivot = new Vector2(0.5f, 0f);
             rt.anchoredPosition = new Vector2(0f, 40f); rt.sizeDelta = new Vector2(280f, 75f);
             Image bImg = bObj.GetComponent<Image>();
-            bImg.color = new Color(0.22f, 0.22f, 0.25f, 0.97f);
+            bImg.color = ModConfigUI.MenuBtnBg;
             bImg.raycastTarget = true;
             var outlineC = bObj.AddComponent<Outline>();
-            outlineC.effectColor = new Color(0.55f, 0.55f, 0.6f, 1f);
+            outlineC.effectColor = ModConfigUI.MenuBtnOutline;
             outlineC.effectDistance = new Vector2(3f, -3f);
 
             GameObject hlObj = new GameObject("Highlight", typeof(RectTransform), typeof(Image));
@@ -249,7 +249,7 @@ namespace ModConfigManager
             hlRT.sizeDelta = new Vector2(-6f, -3f);
             hlRT.anchoredPosition = Vector2.zero;
             Image hlImg = hlObj.GetComponent<Image>();
-            hlImg.color = new Color(1f, 1f, 1f, 0.06f);
+            hlImg.color = ModConfigUI.MenuBtnHL;
             hlImg.raycastTarget = false;
 
             GameObject tObj = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));

@@ -53,9 +53,9 @@ namespace ModConfigManager
         private static readonly Color InkMid = new Color(0.22f, 0.14f, 0.06f, 1f);
         private static readonly Color InkMuted = new Color(0.35f, 0.25f, 0.12f, 1f);
 
-        private static readonly Color MenuBtnBg = new Color(0.22f, 0.22f, 0.25f, 0.97f);
-        private static readonly Color MenuBtnOutline = new Color(0.55f, 0.55f, 0.6f, 1f);
-        private static readonly Color MenuBtnHL = new Color(1f, 1f, 1f, 0.06f);
+        internal static readonly Color MenuBtnBg = new Color(0.22f, 0.22f, 0.25f, 0.97f);
+        internal static readonly Color MenuBtnOutline = new Color(0.55f, 0.55f, 0.6f, 1f);
+        internal static readonly Color MenuBtnHL = new Color(1f, 1f, 1f, 0.06f);
 
         private static readonly Color BtnGreen = new Color(0.14f, 0.40f, 0.10f, 1f);
         private static readonly Color BtnRed = new Color(0.45f, 0.10f, 0.08f, 1f);
