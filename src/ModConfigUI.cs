@@ -514,7 +514,6 @@ namespace ModConfigManager
             viewport.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.01f);
             viewport.GetComponent<Mask>().showMaskGraphic = false;
             viewport.GetComponent<Image>().raycastTarget = true;
-            viewport.GetComponent<Image>().raycastTarget = true;
 
             var content = MakeGO("Content", viewport.transform, typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter), typeof(Image));
             var contentRT = content.GetComponent<RectTransform>();
@@ -668,8 +667,7 @@ namespace ModConfigManager
                 return btn;
             }
 
-            var fallback = MakeMenuStyleBtnFallback(parent, label, selected, action);
-            return fallback;
+            return MakeMenuStyleBtnFallback(parent, label, selected, action);
         }
 
         private GameObject MakeMenuStyleBtnFallback(Transform parent, string label, bool selected, UnityAction action)
